@@ -154,7 +154,7 @@ namespace JGGame
 #if UNITY_IOS
             return mPkgResSaveDir + "/" + fileName;
 #else
-            return mPkgResSaveDir + "\\" + fileName;
+            return mPkgResSaveDir + Path.DirectorySeparatorChar + fileName;
 #endif
         }
 
@@ -1016,7 +1016,7 @@ namespace JGGame
 #if UNITY_IOS
             return mUpdateResSaveDir + "/" + fileName;
 #else
-            return mUpdateResSaveDir + "\\" + fileName;
+            return mUpdateResSaveDir + Path.DirectorySeparatorChar + fileName;
 #endif
         }
 
@@ -1027,7 +1027,7 @@ namespace JGGame
 #if UNITY_IOS
             return mUpdateResSaveDirTmp + "/" + fileName;
 #else
-            return mUpdateResSaveDirTmp + "\\" + fileName;
+            return mUpdateResSaveDirTmp + Path.DirectorySeparatorChar + fileName;
 #endif
         }
 
