@@ -107,13 +107,14 @@ public sealed class YGameTests : IDisposable
 
         game.StartTask();
         game.StartBgDL();
-        await Until(() => game.IsFinish);
+        // StartTask's thread reports the finish, then saves the package info and deletes lastDLVersion.txt last
+        string lastVersion = Path.Combine(mCdn.Save, "lastDLVersion.txt");
+        await Until(() => game.IsFinish && !File.Exists(lastVersion));
 
         foreach (var (fn, text) in Resources)
             Assert.Equal(text, File.ReadAllText(Res(fn)));
         Assert.True(File.Exists(Path.Combine(mCdn.Save, "bgPkgInfo.txt")));
         Assert.Equal(3, JsonMapper.ToObject<DLResInfo[]>(File.ReadAllText(Path.Combine(mCdn.Save, "bgDLResInfo.txt"))).Length);
-        Assert.False(File.Exists(Path.Combine(mCdn.Save, "lastDLVersion.txt")));
     }
 
     [Fact]
