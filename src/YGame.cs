@@ -141,6 +141,8 @@ namespace JGGame
         {
             if (Directory.Exists(mPkgResSaveDir))
                 Directory.Delete(mPkgResSaveDir, true);
+            if (File.Exists(localBgDLPkgInfo))
+                File.Delete(localBgDLPkgInfo);
 
             IsInit = false;
             mJGCurStep = JG_STEP.None;
@@ -264,7 +266,7 @@ namespace JGGame
 
                     using (HttpClient mClient = client)
                     {
-                        mClient.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, (pkInfo.offset + pkInfo.size));
+                        mClient.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, (pkInfo.offset + pkInfo.size - 1));
 
                         using (var response = await mClient.GetAsync(pkInfo.pkgUrl))
                         {
@@ -274,7 +276,7 @@ namespace JGGame
 
                             if (response.StatusCode == System.Net.HttpStatusCode.PartialContent || response.StatusCode == System.Net.HttpStatusCode.OK)
                             {
-                                string buffString = Encoding.ASCII.GetString(buffer);
+                                string buffString = Encoding.UTF8.GetString(buffer);
 
                                 mResInfoLst = JsonMapper.ToObject<DLResInfo[]>(buffString);
                             }

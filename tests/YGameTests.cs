@@ -197,6 +197,23 @@ public sealed class YGameTests : IDisposable
     }
 
     [Fact]
+    public async Task ReInit_AfterAFinishedDownload_DownloadsEveryResourceAgain()
+    {
+        var game = await Inited();
+        game.StartBgDL();
+        await Until(() => game.IsFinish, game);
+
+        game.ReInit();
+        await Ready(game);
+        Assert.Equal(0f, game.GetProgress());
+
+        game.StartBgDL();
+        await Until(() => game.IsFinish, game);
+        foreach (var (fn, text) in Resources)
+            Assert.Equal(text, File.ReadAllText(Res(fn)));
+    }
+
+    [Fact]
     public async Task Init_WithAnUnreachablePackage_Fails()
     {
         await Inited(InitFail, "missing");
