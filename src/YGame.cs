@@ -219,9 +219,7 @@ namespace JGGame
                 nCnt -= 1;
                 try
                 {
-                    HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) };
-
-                    using (HttpClient mClient = client)
+                    using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                     {
                         using (var response = await mClient.GetAsync(pkgUrl))
                         {
@@ -262,9 +260,7 @@ namespace JGGame
                 nCnt -= 1;
                 try
                 {
-                    HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) };
-
-                    using (HttpClient mClient = client)
+                    using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                     {
                         mClient.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, (pkInfo.offset + pkInfo.size - 1));
 
@@ -308,9 +304,7 @@ namespace JGGame
                 mInDLDict.TryAdd(info.fn, info);
 
                 info.Status = DL_FILE_STATUS.IN_DL;
-                HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) };
-
-                using (HttpClient httpClient = client)
+                using (HttpClient httpClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                 {
                     info.CacheClient(httpClient);
                     long start = info.offset;
@@ -321,7 +315,7 @@ namespace JGGame
                     {
                         response.EnsureSuccessStatusCode();
 
-                        System.IO.Stream buffer = await response.Content.ReadAsStreamAsync();
+                        Stream buffer = await response.Content.ReadAsStreamAsync();
                         info.result = response.StatusCode;
                         bool checkOk = false;
                         if (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.PartialContent)
@@ -609,9 +603,7 @@ namespace JGGame
                         });
 
                         SetJGStep(JG_STEP.GetOrderResLst);
-                        HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) };
-
-                        using (HttpClient mClient = client)
+                        using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                         {
                             using (var response = await mClient.GetAsync(mPkInfo.dlOrderUrl))
                             {
@@ -980,9 +972,7 @@ namespace JGGame
                 nCnt -= 1;
                 try
                 {
-                    HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) };
-
-                    using (HttpClient mClient = client)
+                    using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                     {
                         using (var response = await mClient.GetAsync(pkgUrl))
                         {
@@ -1108,9 +1098,7 @@ namespace JGGame
             try
             {
                 info.Status = DL_FILE_STATUS.IN_DL;
-                HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) };
-
-                using (HttpClient httpClient = client)
+                using (HttpClient httpClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                 {
                     info.CacheClient(httpClient);
                     long start = info.offset;
@@ -1121,7 +1109,7 @@ namespace JGGame
                     {
                         response.EnsureSuccessStatusCode();
 
-                        System.IO.Stream buffer = await response.Content.ReadAsStreamAsync();
+                        Stream buffer = await response.Content.ReadAsStreamAsync();
                         info.result = response.StatusCode;
                         bool checkOk = false;
                         if (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.PartialContent)
