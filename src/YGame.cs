@@ -219,9 +219,9 @@ namespace JGGame
                 nCnt -= 1;
                 try
                 {
-                    using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
+                    using (HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                     {
-                        using (var response = await mClient.GetAsync(pkgUrl))
+                        using (var response = await client.GetAsync(pkgUrl))
                         {
                             response.EnsureSuccessStatusCode();
 
@@ -253,18 +253,18 @@ namespace JGGame
             DateTime curTime = DateTime.Now;
 
             SetJGStep(JG_STEP.GetNorResLst);
-            DLResInfo[] mResInfoLst = null;
+            DLResInfo[] resInfoLst = null;
             int nCnt = 3;
-            while (mResInfoLst == null)
+            while (resInfoLst == null)
             {
                 nCnt -= 1;
                 try
                 {
-                    using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
+                    using (HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                     {
-                        mClient.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, (pkInfo.offset + pkInfo.size - 1));
+                        client.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, pkInfo.offset + pkInfo.size - 1);
 
-                        using (var response = await mClient.GetAsync(pkInfo.pkgUrl))
+                        using (var response = await client.GetAsync(pkInfo.pkgUrl))
                         {
                             response.EnsureSuccessStatusCode();
 
@@ -274,7 +274,7 @@ namespace JGGame
                             {
                                 string buffString = Encoding.UTF8.GetString(buffer);
 
-                                mResInfoLst = JsonMapper.ToObject<DLResInfo[]>(buffString);
+                                resInfoLst = JsonMapper.ToObject<DLResInfo[]>(buffString);
                             }
                             else
                             {
@@ -290,7 +290,7 @@ namespace JGGame
                         throw ex;
                 }
             }
-            return mResInfoLst;
+            return resInfoLst;
         }
 
         async void DownOneRes(string fileName, Action<DLResInfo, bool> dlFinish)
@@ -501,7 +501,7 @@ namespace JGGame
                 {
                     mPkInfo = await GetWholePkgInfo(mPkgInfoUrl);
 
-                    DLResInfo[] mResInfoLst = null;
+                    DLResInfo[] resInfoLst = null;
 
                     // 已经开始下载，包内容更新升级覆盖检查
                     if (File.Exists(localBgDLPkgInfo))
@@ -510,14 +510,14 @@ namespace JGGame
                         if (IsNewResVersion(lPkInfo.resVer, mPkInfo.resVer))
                         {
                             SetJGStep(JG_STEP.UpgradeNorPkg);// 升级下载文件包
-                            mResInfoLst = await GetPkgResInfo(mPkInfo);
+                            resInfoLst = await GetPkgResInfo(mPkInfo);
                             await Task.Run(() =>
                             {
                                 try
                                 {
-                                    for (int i = 0; i < mResInfoLst.Length; i++)
+                                    for (int i = 0; i < resInfoLst.Length; i++)
                                     {
-                                        var res = mResInfoLst[i];
+                                        var res = resInfoLst[i];
                                         mDict[res.fn] = res;
                                         res.Status = DL_FILE_STATUS.READY;
                                     }
@@ -526,10 +526,10 @@ namespace JGGame
 
                                     var arry = GetLocalBgDLResLst();
                                     var dict = ParseArryToDict(arry);
-                                    for (int i = 0; i < mResInfoLst.Length; i++)
+                                    for (int i = 0; i < resInfoLst.Length; i++)
                                     {
-                                        SyncProgress((i + 1) * 1f / (mResInfoLst.Length + 1));
-                                        var info = mResInfoLst[i];
+                                        SyncProgress((i + 1) * 1f / (resInfoLst.Length + 1));
+                                        var info = resInfoLst[i];
 
                                         if (dict.TryGetValue(info.fn, out DLResInfo localInfo))
                                         {
@@ -561,7 +561,7 @@ namespace JGGame
                     else
                     {
                         SetJGStep(JG_STEP.DLFirstNorPkg);
-                        mResInfoLst = await GetPkgResInfo(mPkInfo);
+                        resInfoLst = await GetPkgResInfo(mPkInfo);
 
                         SetJGStep(JG_STEP.CheckPkgResMd5);
 
@@ -571,9 +571,9 @@ namespace JGGame
                         //向主工程响应进度；注意这个必须由工程侧来处理
                         await Task.Run(() =>
                         {
-                            for (int i = 0; i < mResInfoLst.Length; i++)
+                            for (int i = 0; i < resInfoLst.Length; i++)
                             {
-                                DLResInfo info = mResInfoLst[i];
+                                DLResInfo info = resInfoLst[i];
 
                                 mDict[info.fn] = info;
                                 info.Status = DL_FILE_STATUS.READY;
@@ -597,15 +597,15 @@ namespace JGGame
 
                                 if (!IsSameVersion)
                                 {
-                                    SyncProgress((i + 1) * 1f / (mResInfoLst.Length + 1));
+                                    SyncProgress((i + 1) * 1f / (resInfoLst.Length + 1));
                                 }
                             }
                         });
 
                         SetJGStep(JG_STEP.GetOrderResLst);
-                        using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
+                        using (HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                         {
-                            using (var response = await mClient.GetAsync(mPkInfo.dlOrderUrl))
+                            using (var response = await client.GetAsync(mPkInfo.dlOrderUrl))
                             {
                                 response.EnsureSuccessStatusCode();
 
@@ -653,10 +653,10 @@ namespace JGGame
                         HashUtil.DelAndCreateDir(mUpdateResSaveDir);
 
                         localVersion = mPkInfo.resVer;
-                        if (mResInfoLst == null)
-                            mResInfoLst = await GetPkgResInfo(mPkInfo);
+                        if (resInfoLst == null)
+                            resInfoLst = await GetPkgResInfo(mPkInfo);
 
-                        SetLocalVersion(localVersion, mResInfoLst);
+                        SetLocalVersion(localVersion, resInfoLst);
                         //记录当前最新资源版本
                         CurrentResVersion = mPkInfo.resVer;
                     }
@@ -972,9 +972,9 @@ namespace JGGame
                 nCnt -= 1;
                 try
                 {
-                    using (HttpClient mClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
+                    using (HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(TIME_SPAN) })
                     {
-                        using (var response = await mClient.GetAsync(pkgUrl))
+                        using (var response = await client.GetAsync(pkgUrl))
                         {
                             response.EnsureSuccessStatusCode();
 
@@ -1171,13 +1171,13 @@ namespace JGGame
         bool VersionCheck(string oldVersion, string newVersion, int nIdx)
         {
             bool ret = false;
-            string[] originVersion = oldVersion.Split('.');
-            string[] newVersion2 = newVersion.Split('.');
+            string[] oldParts = oldVersion.Split('.');
+            string[] newParts = newVersion.Split('.');
             try
             {
-                if (nIdx < originVersion.Length && nIdx < newVersion2.Length)
+                if (nIdx < oldParts.Length && nIdx < newParts.Length)
                 {
-                    if (int.Parse(newVersion2[nIdx]) > int.Parse(originVersion[nIdx]))
+                    if (int.Parse(newParts[nIdx]) > int.Parse(oldParts[nIdx]))
                     {
                         ret = true;
                     }
