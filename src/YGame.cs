@@ -442,18 +442,18 @@ namespace JGGame
 
         DLResInfo[] GetLocalBgDLResLst()
         {
-            DLResInfo[] arry = null;
+            DLResInfo[] array = null;
 
             if (File.Exists(LocalBgDlResInfo))
             {
                 string json = File.ReadAllText(LocalBgDlResInfo);
-                arry = JsonMapper.ToObject<DLResInfo[]>(json);
+                array = JsonMapper.ToObject<DLResInfo[]>(json);
             }
 
-            return arry;
+            return array;
         }
 
-        Dictionary<string, DLResInfo> ParseArryToDict(DLResInfo[] array)
+        Dictionary<string, DLResInfo> ParseArrayToDict(DLResInfo[] array)
         {
             Dictionary<string, DLResInfo> dict = new Dictionary<string, DLResInfo>();
             foreach (var v in array)
@@ -524,8 +524,8 @@ namespace JGGame
 
                                     SetJGStep(JG_STEP.CheckPkgResMd5);
 
-                                    var arry = GetLocalBgDLResLst();
-                                    var dict = ParseArryToDict(arry);
+                                    var array = GetLocalBgDLResLst();
+                                    var dict = ParseArrayToDict(array);
                                     for (int i = 0; i < resInfoLst.Length; i++)
                                     {
                                         SyncProgress((i + 1) * 1f / (resInfoLst.Length + 1));
@@ -613,11 +613,11 @@ namespace JGGame
 
                                 await Task.Run(() =>
                                 {
-                                    string[] arry = content.Replace("\r", "").Split('\n');
+                                    string[] array = content.Replace("\r", "").Split('\n');
 
                                     //先按下载顺序列表入队，列表外的待下载资源随后入队
                                     HashSet<DLResInfo> hashSet = new HashSet<DLResInfo>(mDict.Values);
-                                    foreach (var fn in arry)
+                                    foreach (var fn in array)
                                     {
                                         if (mDict.TryGetValue(fn, out DLResInfo info))
                                         {
@@ -792,7 +792,7 @@ namespace JGGame
             {
                 Interlocked.Increment(ref nOfDL);
 
-                DownOneRes(info.fn, OnDLResFinsh);
+                DownOneRes(info.fn, OnDLResFinish);
             }
         }
 
@@ -802,11 +802,11 @@ namespace JGGame
             {
                 Interlocked.Increment(ref nOfDL);
 
-                DownOneRes(info.fn, OnDLResFinsh);
+                DownOneRes(info.fn, OnDLResFinish);
             }
         }
 
-        void OnDLResFinsh(DLResInfo info, bool IsSuccess)
+        void OnDLResFinish(DLResInfo info, bool IsSuccess)
         {
             mInDLDict.TryRemove(info.fn, out DLResInfo removeInfo);
 
@@ -949,10 +949,10 @@ namespace JGGame
         Dictionary<string, BaseFileInfo> GetLocalResLst()
         {
             string json = File.ReadAllText(localReslstFile);
-            var resArry = JsonMapper.ToObject<BaseFileInfo[]>(json);
+            var resArray = JsonMapper.ToObject<BaseFileInfo[]>(json);
 
             Dictionary<string, BaseFileInfo> dict = new Dictionary<string, BaseFileInfo>();
-            foreach (var v in resArry)
+            foreach (var v in resArray)
             {
                 dict[v.fn] = v;
             }
@@ -1062,11 +1062,11 @@ namespace JGGame
             {
                 Interlocked.Increment(ref nOfDL);
 
-                DownUpDateeRes(info, OnUpDLResFinsh);
+                DownUpdateRes(info, OnUpDLResFinish);
             }
         }
 
-        void OnUpDLResFinsh(DLResInfo info, bool IsSuccess)
+        void OnUpDLResFinish(DLResInfo info, bool IsSuccess)
         {
             while (mDLFailQueue.Count > 0)
             {
@@ -1091,7 +1091,7 @@ namespace JGGame
             Interlocked.Decrement(ref nOfDL);
         }
 
-        async void DownUpDateeRes(DLResInfo info, Action<DLResInfo, bool> dlFinish)
+        async void DownUpdateRes(DLResInfo info, Action<DLResInfo, bool> dlFinish)
         {
             DateTime curTime = DateTime.Now;
 
@@ -1142,7 +1142,7 @@ namespace JGGame
             }
             catch (Exception ex)
             {
-                LogUtil.Error(string.Format("DownUpDateeRes UseTime:{0} {1} {2} {3}", (DateTime.Now - curTime).Seconds, mPkInfo.pkgUrl, info.fn, ex.ToString()));
+                LogUtil.Error(string.Format("DownUpdateRes UseTime:{0} {1} {2} {3}", (DateTime.Now - curTime).Seconds, mPkInfo.pkgUrl, info.fn, ex.ToString()));
 
                 info.Status = DL_FILE_STATUS.DL_FAILD;
                 mDLFailQueue.Enqueue(info);
